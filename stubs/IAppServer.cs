@@ -1,0 +1,18 @@
+// Stand-in for the Midas type library's IAppServer interface, which the COM clients hold and no
+// registry serves: the seven AS_ members that KNmBsavi implements, nothing else.
+namespace Midas
+{
+    /// <summary>
+    /// This is the provider interface that the COM clients call on the application server.
+    /// </summary>
+    public interface IAppServer
+    {
+        object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData);
+        object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData);
+        object AS_DataRequest(string ProviderName, object Data);
+        object AS_GetProviderNames();
+        object AS_GetParams(string ProviderName, ref object OwnerData);
+        object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData);
+        void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData);
+    }
+}

@@ -1,0 +1,23 @@
+// Stand-in for the discovery library's ServiceWrapper<T>, which no registry serves: a small working
+// replacement that opens a net.tcp channel to the service named by host and port.
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    /// <summary>
+    /// This builds a channel to net.tcp://{valueA}:{valueB}/{name of T}, valueA being the server's
+    /// host name and valueB its port. The channel is a real WCF proxy, so it implements
+    /// IClientChannel.
+    /// </summary>
+    public class ServiceWrapper<T>
+    {
+        public T Channel { get; private set; }
+
+        public ServiceWrapper(string valueA, string valueB)
+        {
+            ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+            fabrica.Endpoint.Behaviors.Add(new KnownTypesBehavior());
+            Channel = fabrica.CreateChannel();
+        }
+    }
+}
