@@ -25,7 +25,8 @@ namespace KNmBsaviBD
         int GenerarRMT(object pDataIN);
         void AsignaEmpresa(object pDataIN);
         /// <summary>
-        /// A connection failure or timeout reconnects, logs in again, and runs the SQL once more.
+        /// A connection failure or timeout reconnects and logs in again. Only a connection failure
+        /// runs the SQL once more.
         /// </summary>
         int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError);
     }

@@ -15,8 +15,8 @@ namespace KNmBsaviBD
     {
         #region IKNmBsavi Members
         /// <summary>
-        /// This is the WCF channel. Set_Appserver replaces it on every call, including the calls
-        /// made during a reconnect.
+        /// This is the WCF channel. Set_Appserver aborts and replaces it on every call, including
+        /// the calls made during a reconnect.
         /// </summary>
         private IAppServerService com;
         /// <summary>
@@ -68,15 +68,12 @@ namespace KNmBsaviBD
                 else
                 { return odRetorno; }
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
                 //Cerrrar canal y volver a abrirlo con los mismos parametros
                 InicializaServer();
-                odRetorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (odRetorno == null)
-                { return DBNull.Value; }
-                else
-                { return odRetorno; }
+                // The server may have applied the delta before the timeout, so it is not sent again.
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -530,8 +527,8 @@ namespace KNmBsaviBD
         }
 
         /// <summary>
-        /// Both connection failures and timeouts reconnect and then run the statement a second
-        /// time. The retry is not guarded, so its exceptions propagate unwrapped.
+        /// Both connection failures and timeouts reconnect. Only a connection failure runs the
+        /// statement a second time. The retry is not guarded, so its exceptions propagate unwrapped.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -560,16 +557,12 @@ namespace KNmBsaviBD
                 pDataOUT = arrData2;
                 return result;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
                 //Cerrrar canal y volver a abrirlo con los mismos parametros
                 InicializaServer();
-                object[] arrData = (object[])pDataIN;
-                object[] arrData2;
-                int result;
-                result = com.EjecutarSQL(arrData, out arrData2, out pStError);
-                pDataOUT = arrData2;
-                return result;
+                // The server may have run the statement before the timeout, so it is not run again.
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {
@@ -603,6 +596,10 @@ namespace KNmBsaviBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)(com)).Abort();
+            }
             KactusDiscovery.ServiceWrapper<IAppServerService> sw = new KactusDiscovery.ServiceWrapper<IAppServerService>(valueA, valueB);
             com = sw.Channel;
         }

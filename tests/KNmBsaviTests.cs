@@ -1,8 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
+using System.ServiceModel.Dispatcher;
+using System.Threading;
+using KactusDiscovery;
+using KNmBsaviBD.ServiceReference;
 using Xunit;
 
 namespace KNmBsaviBD.Tests
@@ -51,6 +59,47 @@ namespace KNmBsaviBD.Tests
         {
             host.Abort();
             host = AppServer.Program.Abrir(puerto);
+        }
+
+        /// <summary>
+        /// The client's current channel gives up after a quarter of a second.
+        /// </summary>
+        private void AcortarEspera()
+        {
+            object canal = typeof(KNmBsavi).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
+            ((IContextChannel)canal).OperationTimeout = TimeSpan.FromSeconds(0.25);
+        }
+
+        /// <summary>
+        /// This server-side behaviour notes the name of each request and sends its reply a second
+        /// later, after the service has run it.
+        /// </summary>
+        private class RespuestaLenta : IEndpointBehavior, IDispatchMessageInspector
+        {
+            public readonly List<string> Acciones = new List<string>();
+
+            public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters) { }
+            public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime) { }
+            public void Validate(ServiceEndpoint endpoint) { }
+
+            public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+            {
+                endpointDispatcher.DispatchRuntime.MessageInspectors.Add(this);
+            }
+
+            public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+            {
+                lock (Acciones)
+                {
+                    Acciones.Add(request.Headers.Action.Substring(request.Headers.Action.LastIndexOf('/') + 1));
+                }
+                return null;
+            }
+
+            public void BeforeSendReply(ref Message reply, object correlationState)
+            {
+                Thread.Sleep(1000);
+            }
         }
 
         [Fact]
@@ -112,13 +161,37 @@ namespace KNmBsaviBD.Tests
             Assert.Equal(0, cliente.EjecutarSQL(new object[] { "SELECT 1" }, out datos, out error));
             Assert.Equal(new object[] { "ana", "SELECT 1" }, (object[])datos);
 
+            // Mono reports the lost connection as a timeout, which reconnects without running the
+            // statement again.
             Reiniciar();
+            Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "SELECT 2" }, out datos, out error));
             Assert.Equal(0, cliente.EjecutarSQL(new object[] { "SELECT 2" }, out datos, out error));
             Assert.Equal(new object[] { "ana", "SELECT 2" }, (object[])datos);
 
             Reiniciar();
             object[] filas = (object[])cliente.AS_GetRecords("Ventas", -1, out cuenta, 0, "", ref parametros, ref ownerData);
             Assert.Equal(new object[] { 1 }, (object[])filas[0]);
+        }
+
+        [Fact]
+        public void AS_ApplyUpdatesYEjecutarSQL_TrasAgotarseElTiempo_ReconectanSinRepetirse()
+        {
+            host.Abort();
+            host = new ServiceHost(typeof(AppServer.ServicioAppServer));
+            ServiceEndpoint punto = host.AddServiceEndpoint(typeof(IAppServerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + puerto + "/IAppServerService");
+            punto.Behaviors.Add(new KnownTypesBehavior());
+            RespuestaLenta lenta = new RespuestaLenta();
+            punto.Behaviors.Add(lenta);
+            host.Open();
+            cliente.Set_Appserver("localhost", puerto.ToString());
+            Login("ana");
+
+            AcortarEspera();
+            COMException ex = Assert.Throws<COMException>(() => cliente.AS_ApplyUpdates("Lentos", new object[] { new object[] { 1 } }, 0, out cuenta, ref ownerData));
+            Assert.EndsWith("El tiempo de inactividad ha sido superado, por favor ingrese nuevamente", ex.Message);
+            AcortarEspera();
+            Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "SELECT 1" }, out datos, out error));
+            Assert.Equal(new[] { "ProgramLogin", "AS_ApplyUpdates", "ProgramLogin", "EjecutarSQL", "ProgramLogin" }, lenta.Acciones);
         }
 
         [Fact]
