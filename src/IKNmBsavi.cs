@@ -12,7 +12,7 @@ namespace KNmBsaviBD
     public interface IKNmBsavi
     {
         //Appserver
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string puerto);
         //Programas
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         /// <summary>

@@ -26,8 +26,8 @@ namespace KNmBsaviBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_puerto;
         /// <summary>
         /// This text is returned to COM callers when a timeout or connection failure is treated as
         /// an expired session rather than retried.
@@ -582,7 +582,7 @@ namespace KNmBsaviBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_puerto);
             // ProgramLogin is re-entered here. If its own call fails on the connection it returns
             // 0 and does not reconnect again, so this path cannot recurse.
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1) { throw new COMException(g_Txterror); }
@@ -592,15 +592,15 @@ namespace KNmBsaviBD
         /// The values are stored before the channel is built, so InicializaServer can recreate the
         /// same connection later.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string puerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = servidor;
+            g_puerto = puerto;
             if (com != null)
             {
                 ((IClientChannel)(com)).Abort();
             }
-            KactusDiscovery.ServiceWrapper<IAppServerService> sw = new KactusDiscovery.ServiceWrapper<IAppServerService>(valueA, valueB);
+            KactusDiscovery.ServiceWrapper<IAppServerService> sw = new KactusDiscovery.ServiceWrapper<IAppServerService>(servidor, puerto);
             com = sw.Channel;
         }
 

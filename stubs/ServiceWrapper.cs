@@ -5,17 +5,16 @@ using System.ServiceModel;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// This builds a channel to net.tcp://{valueA}:{valueB}/{name of T}, valueA being the server's
-    /// host name and valueB its port. The channel is a real WCF proxy, so it implements
-    /// IClientChannel.
+    /// This builds a channel to net.tcp://{servidor}:{puerto}/{name of T}, servidor being the
+    /// server's host name. The channel is a real WCF proxy, so it implements IClientChannel.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string puerto)
         {
-            ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+            ChannelFactory<T> fabrica = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://" + servidor + ":" + puerto + "/" + typeof(T).Name));
             fabrica.Endpoint.Behaviors.Add(new KnownTypesBehavior());
             Channel = fabrica.CreateChannel();
         }
