@@ -93,17 +93,16 @@ namespace KNmBsaviBD
             {
                 CommandText = "";
             }
-            if ((Params is DBNull))
+            if (Params is DBNull)
             {
                 Params = "";
             }
 
             object[] arrParamsTemporal;
 
-            // A DBNull was already replaced above, so only the array test decides this branch.
-            if (((Params is object[])) && (!(Params is DBNull)))
+            if (Params is object[])
             {
-                arrParamsTemporal = (object[])(Params);
+                arrParamsTemporal = (object[])Params;
             }
             else
             {
@@ -156,7 +155,7 @@ namespace KNmBsaviBD
             object[] arrParamsTemporal;
             if (!(Data is DBNull))
             {
-                arrParamsTemporal = (object[])(Data);
+                arrParamsTemporal = (object[])Data;
             }
             else
             {
@@ -349,7 +348,7 @@ namespace KNmBsaviBD
         public int Generic(object pDataIN, out object pDataOUT)
         {
             object[] arrData1;
-            if ((pDataIN is DBNull))
+            if (pDataIN is DBNull)
             {
                 arrData1 = new object[1] { "" };
             }
@@ -598,7 +597,7 @@ namespace KNmBsaviBD
             g_puerto = puerto;
             if (com != null)
             {
-                ((IClientChannel)(com)).Abort();
+                ((IClientChannel)com).Abort();
             }
             KactusDiscovery.ServiceWrapper<IAppServerService> sw = new KactusDiscovery.ServiceWrapper<IAppServerService>(servidor, puerto);
             com = sw.Channel;
@@ -607,7 +606,7 @@ namespace KNmBsaviBD
         /// <summary>
         /// This handler is empty and never subscribed in this class.
         /// </summary>
-        private void OnChannelFaulted(object sender, System.EventArgs e)
+        private void OnChannelFaulted(object sender, EventArgs e)
         {
         }
 
@@ -623,13 +622,13 @@ namespace KNmBsaviBD
         {
             if (com != null)
             {
-                if (((IClientChannel)(com)).State == CommunicationState.Faulted)
+                if (((IClientChannel)com).State == CommunicationState.Faulted)
                 {
-                    ((IClientChannel)(com)).Abort();
+                    ((IClientChannel)com).Abort();
                     // The return skips Close, which must not run after Abort.
                     return;
                 }
-                ((IClientChannel)(com)).Close();
+                ((IClientChannel)com).Close();
             }
         }
 
