@@ -309,10 +309,8 @@ namespace KNmBsaviBD
             try
             {
                 g_data_in = p_data_in;
-                object[] arrData;
-                arrData = (object[])p_data_in;
                 object[] arrData2;
-                int result = com.ProgramLogin(arrData, out arrData2, out p_txtError);
+                int result = com.ProgramLogin((object[])p_data_in, out arrData2, out p_txtError);
                 p_data_out = arrData2;
                 return result;
             }
@@ -448,9 +446,8 @@ namespace KNmBsaviBD
         {
             try
             {
-                object[] arrData = (object[])pArrPrograma;
                 object[] arrData2;
-                com.BuscarPathProgramaArreglo(arrData, pStParams, pStTipUsua, pStCodUsua, out arrData2);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out arrData2);
                 pDataOUT = arrData2;
             }
             catch (FaultException ex)
@@ -476,9 +473,7 @@ namespace KNmBsaviBD
         {
             try
             {
-                object[] arrData = (object[])pDataIN;
-                int result = com.GenerarRMT(arrData);
-                return result;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -503,8 +498,7 @@ namespace KNmBsaviBD
         {
             try
             {
-                object[] arrData = (object[])pDataIN;
-                com.AsignaEmpresa(arrData);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -533,10 +527,8 @@ namespace KNmBsaviBD
         {
             try
             {
-                object[] arrData = (object[])pDataIN;
                 object[] arrData1;
-                int result;
-                result = com.EjecutarSQL(arrData, out arrData1, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out arrData1, out pStError);
                 pDataOUT = arrData1;
                 return result;
             }
@@ -548,11 +540,8 @@ namespace KNmBsaviBD
             {
                 //Cerrrar canal y volver a abrirlo con los mismos parametros
                 InicializaServer();
-                // The input is cast again because the array from the try block is out of scope
-                // here.
-                object[] arrData = (object[])pDataIN;
                 object[] arrData2;
-                int result = com.EjecutarSQL(arrData, out arrData2, out pStError);
+                int result = com.EjecutarSQL((object[])pDataIN, out arrData2, out pStError);
                 pDataOUT = arrData2;
                 return result;
             }
@@ -599,8 +588,7 @@ namespace KNmBsaviBD
             {
                 ((IClientChannel)com).Abort();
             }
-            KactusDiscovery.ServiceWrapper<IAppServerService> sw = new KactusDiscovery.ServiceWrapper<IAppServerService>(servidor, puerto);
-            com = sw.Channel;
+            com = new KactusDiscovery.ServiceWrapper<IAppServerService>(servidor, puerto).Channel;
         }
 
         /// <summary>
