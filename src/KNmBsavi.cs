@@ -309,9 +309,9 @@ namespace KNmBsaviBD
             try
             {
                 g_data_in = p_data_in;
-                object[] arrData2;
-                int result = com.ProgramLogin((object[])p_data_in, out arrData2, out p_txtError);
-                p_data_out = arrData2;
+                object[] arrDataOUT;
+                int result = com.ProgramLogin((object[])p_data_in, out arrDataOUT, out p_txtError);
+                p_data_out = arrDataOUT;
                 return result;
             }
             catch (FaultException ex)
@@ -345,21 +345,21 @@ namespace KNmBsaviBD
         /// </summary>
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] arrData1;
+            object[] arrDataIN;
             if (pDataIN is DBNull)
             {
-                arrData1 = new object[1] { "" };
+                arrDataIN = new object[1] { "" };
             }
             else
             {
-                arrData1 = (object[])pDataIN;
+                arrDataIN = (object[])pDataIN;
             }
 
             try
             {
-                object[] arrData2;
-                int result = com.Generic(arrData1, out arrData2);
-                pDataOUT = arrData2;
+                object[] arrDataOUT;
+                int result = com.Generic(arrDataIN, out arrDataOUT);
+                pDataOUT = arrDataOUT;
                 return result;
             }
             catch (FaultException ex)
@@ -446,9 +446,9 @@ namespace KNmBsaviBD
         {
             try
             {
-                object[] arrData2;
-                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out arrData2);
-                pDataOUT = arrData2;
+                object[] arrDataOUT;
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out arrDataOUT);
+                pDataOUT = arrDataOUT;
             }
             catch (FaultException ex)
             {
@@ -527,9 +527,9 @@ namespace KNmBsaviBD
         {
             try
             {
-                object[] arrData1;
-                int result = com.EjecutarSQL((object[])pDataIN, out arrData1, out pStError);
-                pDataOUT = arrData1;
+                object[] arrDataOUT;
+                int result = com.EjecutarSQL((object[])pDataIN, out arrDataOUT, out pStError);
+                pDataOUT = arrDataOUT;
                 return result;
             }
             catch (FaultException ex)
@@ -540,9 +540,9 @@ namespace KNmBsaviBD
             {
                 //Cerrrar canal y volver a abrirlo con los mismos parametros
                 InicializaServer();
-                object[] arrData2;
-                int result = com.EjecutarSQL((object[])pDataIN, out arrData2, out pStError);
-                pDataOUT = arrData2;
+                object[] arrDataOUT;
+                int result = com.EjecutarSQL((object[])pDataIN, out arrDataOUT, out pStError);
+                pDataOUT = arrDataOUT;
                 return result;
             }
             catch (TimeoutException ex)
