@@ -9,8 +9,6 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Dispatcher;
 using System.Threading;
-using KactusDiscovery;
-using KNmBsaviBD.ServiceReference;
 using Xunit;
 
 namespace KNmBsaviBD.Tests
@@ -177,12 +175,8 @@ namespace KNmBsaviBD.Tests
         public void AS_ApplyUpdatesYEjecutarSQL_TrasAgotarseElTiempo_ReconectanSinRepetirse()
         {
             host.Abort();
-            host = new ServiceHost(typeof(AppServer.ServicioAppServer));
-            ServiceEndpoint punto = host.AddServiceEndpoint(typeof(IAppServerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + puerto + "/IAppServerService");
-            punto.Behaviors.Add(new KnownTypesBehavior());
             RespuestaLenta lenta = new RespuestaLenta();
-            punto.Behaviors.Add(lenta);
-            host.Open();
+            host = AppServer.Program.Abrir(puerto, lenta);
             cliente.Set_Appserver("localhost", puerto.ToString());
             Login("ana");
 

@@ -2,6 +2,7 @@
 // ServicioAppServer on a loopback port so that KNmBsavi has a server to call.
 using System;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Threading;
 using KactusDiscovery;
 using KNmBsaviBD.ServiceReference;
@@ -12,13 +13,18 @@ namespace AppServer
     {
         /// <summary>
         /// This opens a host at net.tcp://localhost:{puerto}/IAppServerService, the address that
-        /// ServiceWrapper builds from ("localhost", puerto).
+        /// ServiceWrapper builds from ("localhost", puerto). The endpoint gets KnownTypesBehavior, then
+        /// any further behaviours given.
         /// </summary>
-        public static ServiceHost Abrir(int puerto)
+        public static ServiceHost Abrir(int puerto, params IEndpointBehavior[] comportamientos)
         {
             ServiceHost host = new ServiceHost(typeof(ServicioAppServer));
-            host.AddServiceEndpoint(typeof(IAppServerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + puerto + "/" + typeof(IAppServerService).Name)
-                .Behaviors.Add(new KnownTypesBehavior());
+            ServiceEndpoint punto = host.AddServiceEndpoint(typeof(IAppServerService), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + puerto + "/" + typeof(IAppServerService).Name);
+            punto.Behaviors.Add(new KnownTypesBehavior());
+            foreach (IEndpointBehavior comportamiento in comportamientos)
+            {
+                punto.Behaviors.Add(comportamiento);
+            }
             host.Open();
             return host;
         }
